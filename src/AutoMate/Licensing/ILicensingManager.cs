@@ -1,5 +1,4 @@
 using AutoMate.Constructs.v11.Licensing;
-using AutoMate.Utilities;
 using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.Versioning;
