@@ -93,8 +93,9 @@ namespace AutoMate.Licensing
         /// </summary>
         public void GetLicenseKeyInfo(out LicenseKeyInfo licenseKeyInfo)
         {
-            licenseKeyInfo = m_AppliedKeyInfo ?? new LicenseKeyInfo { Message = NO_KEY_APPLIED };
-            if (m_AppliedKeyInfo != null && m_AppliedKeyInfo.ExpirationDate < NetworkTime_Static.Now())
+            if (m_AppliedKeyInfo == null)
+                licenseKeyInfo = new LicenseKeyInfo { Message = NO_KEY_APPLIED };
+            else if (m_AppliedKeyInfo.ExpirationDate < NetworkTime_Static.Now())
             {
                 licenseKeyInfo = new LicenseKeyInfo
                 {
@@ -103,6 +104,8 @@ namespace AutoMate.Licensing
                     Message = KEY_EXPIRED
                 };
             }
+            else
+                licenseKeyInfo = m_AppliedKeyInfo;
         }
 
         public void GetLicenseKeyInfo2(string licenseKey, out LicenseKeyInfo licenseKeyInfo)
